@@ -88,3 +88,9 @@ internal interface IShellLinkW
     void Resolve(IntPtr window, int flags);
     void SetPath([MarshalAs(UnmanagedType.LPWStr)] string file);
 }
+
+// The shell's ShellLink class, created through COM and used through IShellLinkW.
+[ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+internal class ShellLink
+{
+}
