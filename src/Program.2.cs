@@ -56,7 +56,7 @@ internal static class AcuteWindowSetup
         catch (Exception ex)
         {
             // Errors while building Setup or the window land here and give exit code 1.
-            MessageBox.Show("Acute Window Setup could not start: " + ex.Message + "\n\nRun AcuteWindowSetup.exe again, or call (555) 010-0100.", "Acute Window Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show("Acute Window Setup could not start: " + ex.Message + "\n\nRun AcuteWindowSetup.exe again, or call " + Pins.Phone + ".", "Acute Window Setup", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return 1;
         }
     }

@@ -548,11 +548,11 @@ class Setup
         List<string> urls = new List<string>(); urls.Add(BaseUrl);
         foreach (string[] model in Pins.Models)
             foreach (string file in model[2].Split(','))
-                urls.Add("https://huggingface.co/" + model[1] + "/resolve/main/" + file);
+                urls.Add(Pins.HF + "/" + model[1] + "/resolve/main/" + file);
         foreach (string[] voice in Pins.VoiceFiles)
-            urls.Add("https://github.com/thewh1teagle/kokoro-onnx/releases/download/model-files-v1.0/" + voice[0]);
+            urls.Add(Pins.VoiceRelease + "/" + voice[0]);
         foreach (string[] file in LlamaFiles)
-            urls.Add("https://github.com/ggml-org/llama.cpp/releases/download/b11429/" + file[0]);
+            urls.Add(Pins.LlamaBase + "/" + file[0]);
 
         int failed = 0;
         foreach (string url in urls)
@@ -657,7 +657,7 @@ class Setup
         // Processes running from the install folder hold files open; they are closed before the
         // app folder is deleted.
         CloseRunning();
-        Get(AppPackage, Path.Combine(downloads, "acute-window-app.zip"), "d1d5347972f59dd6bf5d25467600c67ff1c84d53083c9560df3cd4212008453c", true);
+        Get(AppPackage, Path.Combine(downloads, "acute-window-app.zip"), Pins.AppSha, true);
         string app = Path.Combine(InstallDir, "app");
         // The old app folder is removed so files dropped from a newer package do not linger.
         if (Directory.Exists(app)) Directory.Delete(app, true);
@@ -672,14 +672,14 @@ class Setup
             // Lite takes only whisper-small.
             if (Edition == "Lite" && model[0] != "whisper-small") continue;
             foreach (string file in model[2].Split(','))
-                Get("https://huggingface.co/" + model[1] + "/resolve/main/" + file,
+                Get(Pins.HF + "/" + model[1] + "/resolve/main/" + file,
                     Path.Combine(InstallDir, @"models\" + model[0] + @"\" + file),
                     file == model[3] ? model[4] : null, false);
         }
 
         Step("Models: Lu's voice (Kokoro, checked)");
         foreach (string[] voice in Pins.VoiceFiles)
-            Get("https://github.com/thewh1teagle/kokoro-onnx/releases/download/model-files-v1.0/" + voice[0],
+            Get(Pins.VoiceRelease + "/" + voice[0],
                 Path.Combine(InstallDir, @"models\lu-voice\" + voice[0]), voice[1], false);
 
         Step("Python environment for the local speech service");
@@ -694,7 +694,7 @@ class Setup
         {
             Checked("Installing PyTorch", Run(python, "-m pip install --quiet " + Quote(Pins.TorchCpu)));
             // Installed with --no-deps into its own folder, separate from the environment.
-            Checked("Installing FunASR", Run(python, "-m pip install --quiet --no-deps --target " + Quote(Path.Combine(InstallDir, @"runtime\funasr-lib")) + " funasr==1.4.23"));
+            Checked("Installing FunASR", Run(python, "-m pip install --quiet --no-deps --target " + Quote(Path.Combine(InstallDir, @"runtime\funasr-lib")) + " " + Pins.FunAsr));
         }
 
         if (Edition == "Full")
@@ -706,13 +706,13 @@ class Setup
             if (Directory.Exists(llama)) Directory.Delete(llama, true);
             foreach (string[] file in LlamaFiles)
             {
-                Get("https://github.com/ggml-org/llama.cpp/releases/download/b11429/" + file[0],
+                Get(Pins.LlamaBase + "/" + file[0],
                     Path.Combine(downloads, file[0]), file[1], false);
                 Unzip(Path.Combine(downloads, file[0]), llama);
             }
             string lu = Path.Combine(InstallDir, @"models\lu");
-            Get(BaseUrl, Path.Combine(lu, "lu-base-q4_0.gguf"), "35f027888ab9b735398ef92e64961389961e450b60e21d822d7107804072f784", false);
-            Get(AdapterUrl, Path.Combine(lu, "lu-adapter-f32.gguf"), "6595f0a5f39a62ece0aba5263e79d0376f961770e6d38ce781c266f6c483069b", true);
+            Get(BaseUrl, Path.Combine(lu, "lu-base-q4_0.gguf"), Pins.BaseSha, false);
+            Get(AdapterUrl, Path.Combine(lu, "lu-adapter-f32.gguf"), Pins.AdapterSha, true);
             // The first match at any depth is used, so the archive layout can nest it.
             string[] exes = Directory.GetFiles(llama, "llama-server.exe", SearchOption.AllDirectories);
             if (exes.Length == 0) throw new Exception("llama.cpp has no llama-server.exe. Run setup again.");

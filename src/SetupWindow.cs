@@ -247,7 +247,7 @@ internal class SetupWindow : Form
         {
             status.ForeColor = Color.Firebrick;
             status.Text = "The installation stopped";
-            detail.Text = error + "  Start setup again (finished downloads are kept), or call (555) 010-0100.";
+            detail.Text = error + "  Start setup again (finished downloads are kept), or call " + Pins.Phone + ".";
             log.AppendText("AW-ERROR: " + error + "\r\n");
             primary.Visible = false;
             secondary.Text = "Close";
