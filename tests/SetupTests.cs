@@ -8,7 +8,7 @@ public class SetupTests
 {
     private const string Site = "https://vendor-site.example";
 
-    private static string NewFolder()
+    internal static string NewFolder()
     {
         return Path.Combine(Path.GetTempPath(), "aw-test-" + Guid.NewGuid().ToString("N"));
     }
