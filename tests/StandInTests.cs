@@ -70,10 +70,11 @@ public class StandInTests
         string log = Path.Combine(Files(), "dry-run.txt");
         string[] lines;
         using (Site site = new Site(Files("app", "lu-adapter")))
-        using (Process run = Mono("AcuteWindowSetup.exe", "--dry-run --yes --site " + site.Url + " --install-dir \"" + SetupTests.NewFolder() + "\" --log \"" + log + "\"", false))
+        using (Process run = Mono("AcuteWindowSetup.exe", "--dry-run --yes --edition lite --site " + site.Url + " --install-dir \"" + SetupTests.NewFolder() + "\" --log \"" + log + "\"", false))
         {
             run.WaitForExit();
             Assert.Equal(1, run.ExitCode);
+            Assert.Contains("for Lite)", File.ReadAllText(log));
             lines = File.ReadAllLines(log).Where(l => l.StartsWith("   [")).ToArray();
             Assert.Contains("   [ok ] " + site.Url + "/api/download.php?file=app (free demo)", lines);
             Assert.Contains("   [ok ] " + site.Url + "/api/download.php?file=lu-adapter (free demo)", lines);
@@ -98,6 +99,11 @@ public class StandInTests
                 setup.FreeGb = 1000;
                 Exception stopped = Assert.Throws<Exception>(() => setup.Install());
                 Assert.StartsWith("Checksum mismatch for acute-window-app.zip", stopped.Message);
+
+                // A key the site refuses stops the licensed download at once, without retries.
+                setup.LicenseKey = "AW1.abc.def";
+                stopped = Assert.Throws<Exception>(() => setup.Install());
+                Assert.StartsWith("The download was refused for this license key", stopped.Message);
             }
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
