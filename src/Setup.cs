@@ -174,13 +174,15 @@ class Setup
         start.RedirectStandardOutput = true; start.RedirectStandardError = true;
         using (Process process = Process.Start(start))
         {
-            // stderr is drained on a separate task while stdout is read to the end; reading both
-            // on one thread can stall once the child fills the unread pipe's buffer and blocks.
+            // stdout and stderr are drained on separate tasks, so neither a full pipe nor a program
+            // that never closes its output keeps the wait below from timing out.
             Task<string> e = process.StandardError.ReadToEndAsync();
-            output = process.StandardOutput.ReadToEnd();
+            Task<string> o = process.StandardOutput.ReadToEndAsync();
+            output = "";
             // A program that runs past 30 seconds is killed and reported as -1, a code no caller
             // treats as success, so a hanging probe counts as "not present".
             if (!process.WaitForExit(30000)) { try { process.Kill(); } catch { } return -1; }
+            output = o.Result;
             e.Wait(1000);
             return process.ExitCode;
         }
