@@ -1,10 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Management;
-
 /// <summary>
 /// Fixed download list for the installer; every hash is a lowercase hex SHA-256, 64 characters, and
 /// a changed file upstream only passes if its hash here is updated too.
