@@ -65,7 +65,7 @@ class Setup
 
         // Rounded to whole GB: 15.9 GB reads as 16, and anything from 11.5 GB up counts as at
         // least 12.
-        RamGb = (int)Math.Round(new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory / (1024.0 * 1024 * 1024));
+        RamGb = (int)Math.Round(new ComputerInfo().TotalPhysicalMemory / (1024.0 * 1024 * 1024));
         // Free space on the drive holding the install folder, even if the folder does not exist
         // yet.
         FreeGb = Math.Round(new DriveInfo(Path.GetPathRoot(InstallDir)).AvailableFreeSpace / (1024.0 * 1024 * 1024), 1);
